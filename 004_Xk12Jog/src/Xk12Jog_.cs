@@ -2041,7 +2041,7 @@ namespace Xk12Jog
         /// Runs every 50 ms on the UI thread. All events raised here run on that thread, and no
         /// further reports are read while a handler runs.
         /// </summary>
-        private void timer1_Tick(object sender, EventArgs e)
+        private void timer1_Tick(object sender, EventArgs args)
         {
             if (disconnecteddevice)
             {

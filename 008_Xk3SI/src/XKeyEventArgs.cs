@@ -1,5 +1,5 @@
 using System;
-using PIEHidDotNet;
+using PIEHid32Net;
 
 namespace Xk3SI
 {

@@ -1,7 +1,7 @@
 namespace XkGEN {
   using System;
   using System.Windows.Forms;
-  using pieHid32Net;
+  using PIEHid32Net;
 
   /// <summary>
   /// Event data for a key report; ButtonStates and RawData are arrays with no length check here, so
