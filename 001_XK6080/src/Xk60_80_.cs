@@ -266,7 +266,7 @@ namespace XK_60_80
 		public bool Enabled
 		{
 			get { return _Enabled; }
-			set { _Enabled = value; }
+			set { _Enabled = value; timer1.Enabled = value; }
 		}
 
 		/// <summary>

@@ -451,7 +451,7 @@ namespace Xk12Jog
         public bool Enabled
         {
             get { return _Enabled; }
-            set { _Enabled = value; }
+            set { _Enabled = value; timer1.Enabled = value; }
         }
 
         #endregion

@@ -2873,7 +2873,7 @@ namespace XK16_8_4
         public bool Enabled
         {
             get { return _Enabled; }
-            set { _Enabled = value; }
+            set { _Enabled = value; timer1.Enabled = value; }
         }
 
         #endregion

@@ -380,6 +380,7 @@ namespace Xk16LCD
             set
             {
                 _Enabled = value;
+                timer1.Enabled = value;
             }
         }
         [Description("Executed when X-keys button is pressed or released.")]
