@@ -35,13 +35,18 @@ int UnregisterDeviceNotification(void *handle)
 	return 1;
 }
 
-/* Copies up to max registered window handles into list and returns how many it copied. */
+/* Copies up to max registered windows into list, each window once, and returns how many. */
 int RegisteredWindows(void **list, int max)
 {
 	int n = 0;
 	for (int i = 0; i < MAX_WINDOWS && n < max; i++)
 	{
-		if (windows[i] != 0)
+		int listed = windows[i] == 0;
+		for (int j = 0; j < n && !listed; j++)
+		{
+			listed = list[j] == windows[i];
+		}
+		if (!listed)
 		{
 			list[n++] = windows[i];
 		}
