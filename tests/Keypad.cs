@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using PIEHid32Net;
@@ -27,5 +28,36 @@ static class Keypad
 		}
 		Pump(100);
 		component.Dispose();
+	}
+
+	/// <summary>The first bytes of the last output report the unit received.</summary>
+	public static byte[] Last(PIEDevice unit, int count)
+	{
+		return unit.Received[unit.Received.Count - 1].Take(count).ToArray();
+	}
+
+	/// <summary>Runs the call while a Forms timer closes the "Out Of Range" box; tells whether the box showed.</summary>
+	public static bool ClosesWarningBox(Action call)
+	{
+		bool shown = false;
+		using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+		{
+			timer.Interval = 50;
+			timer.Tick += delegate
+			{
+				foreach (Form form in Application.OpenForms)
+				{
+					if (form.Text == "Out Of Range")
+					{
+						shown = true;
+						form.Close();
+						break;
+					}
+				}
+			};
+			timer.Start();
+			call();
+		}
+		return shown;
 	}
 }
