@@ -58,7 +58,7 @@ public class Xk12JogTests
 		keypad.ButtonChange += changes.Add;
 		try
 		{
-			unit.Input(0, 0, 0, 0x02, 0, 0, 0, 0, 0, 0x00, 0x01, 0x02, 0x03);
+			unit.Input(0, 0, 0, 0x02, 0, 0, 0, 0, 0, 0x80, 0x01, 0x02, 0x03);
 			unit.Input(0, 0, 0, 0x00);
 			unit.Input(0, 0, 0, 0, 0, 0, 0x04);
 			unit.Input(0, 0, 0);
@@ -68,7 +68,7 @@ public class Xk12JogTests
 			Assert.Equal(new[] { 1002, 1002, 1012, 1012, 1013, 1013 }, changes.ConvertAll(e => e.CID));
 			Assert.Equal(new[] { true, false, true, false, true, false }, changes.ConvertAll(e => e.PressState));
 			Assert.Equal(5, changes[0].UID);
-			Assert.Equal(0x00010203, changes[0].TimeStamp);
+			Assert.Equal(0x80010203L, changes[0].TimeStamp);
 			Assert.Equal(1, changes[0].ButtonStates[1]);
 			Assert.Equal(3, changes[1].ButtonStates[1]);
 			Assert.Equal(1, changes[4].ButtonStates[24]);

@@ -68,6 +68,7 @@ public class Xk16LCDTests
 		byte[] press = new byte[36];
 		press[3] = 0x02;
 		press[7] = 0x05;
+		press[32] = 0x80;
 		press[33] = 0x01;
 		press[34] = 0x02;
 		press[35] = 0x03;
@@ -83,7 +84,7 @@ public class Xk16LCDTests
 			Assert.Equal(new[] { 1002, 1002, 1016, 1016, 1017, 1017 }, changes.ConvertAll(e => e.CID));
 			Assert.Equal(new[] { true, false, true, false, true, false }, changes.ConvertAll(e => e.PressState));
 			Assert.Equal(5, changes[0].UID);
-			Assert.Equal(0x00010203, changes[0].TimeStamp);
+			Assert.Equal(0x80010203L, changes[0].TimeStamp);
 			Assert.True(changes[0].NumLockState);
 			Assert.False(changes[0].CapsLockState);
 			Assert.True(changes[0].ScrollLockState);
@@ -263,7 +264,7 @@ public class Xk16LCDTests
 			keypad.SendKeystrokes(0, true, true, true, true, false, false, false, false, 0x04, 0x05, 0, 0, 0, 0);
 			Assert.Equal(new byte[] { 0, 0xC9, 0x0F, 0, 4, 5, 0, 0, 0, 0 }, Keypad.Last(unit, 10));
 			keypad.SendMouse(0, true, true, false, false, false, 0xFB, 5, 0xFF);
-			Assert.Equal(new byte[] { 0, 0xCB, 0x03, 0xFB, 5, 0xFF, 0 }, Keypad.Last(unit, 7));
+			Assert.Equal(new byte[] { 0, 0xCB, 0x03, 0xFB, 5, 0, 0xFF }, Keypad.Last(unit, 7));
 			bool[] buttons = new bool[32];
 			buttons[10] = buttons[16] = true;
 			keypad.SendJoystick(0, 0xFF, 0x80, 0, 0, 0, 1, buttons);

@@ -1273,7 +1273,7 @@ namespace XK_60_80
 							int ind = ConnectedDeviceIndex;
 							ConnectedDevices[ind].UnitID = reportdataretrieval[1];
 							//Check status of data with last data
-							long tempts = (0x01000000 * reportdataretrieval[13] + 0x00010000 * reportdataretrieval[14] + 0x00000100 * reportdataretrieval[15] + reportdataretrieval[16]);
+							long tempts = (0x01000000L * reportdataretrieval[13] + 0x00010000 * reportdataretrieval[14] + 0x00000100 * reportdataretrieval[15] + reportdataretrieval[16]);
 
 							// Same byte-2 handling as timer1_Tick: a change with bit 1 clear
 							// raises CID 1081.
@@ -2938,9 +2938,9 @@ namespace XK_60_80
 						// or by other means is picked up before events are built.
 						ConnectedDevices[k].UnitID = data[1];
 						// Bytes 13 to 16 form a big-endian timestamp, so bytes 00 01 02 03 give
-						// 0x00010203 = 66051. The sum is built in int before it is widened to
-						// long, so a byte 13 of 0x80 or more gives a negative value.
-						long tempts = (0x01000000 * data[13] + 0x00010000 * data[14] + 0x00000100 * data[15] + data[16]);
+						// 0x00010203 = 66051. The sum is built in long, so a byte 13 of 0x80 or
+						// more still gives a positive value.
+						long tempts = (0x01000000L * data[13] + 0x00010000 * data[14] + 0x00000100 * data[15] + data[16]);
 
 						// A change in byte 2 with bit 1 clear raises ButtonChange with CID 1081,
 						// and PressState is taken from bit 0.

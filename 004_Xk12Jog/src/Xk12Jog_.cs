@@ -2111,7 +2111,7 @@ namespace Xk12Jog
                     // Bytes 9 to 12 form a big-endian 32-bit stamp. For example, bytes 00 00 01 02
                     // give 258. It is held in a long so that values with the top byte at 0x80 or
                     // above stay positive.
-                    long reportstamp = (16777216 * tempdata[9] + 65536 * tempdata[10] + 256 * tempdata[11] + tempdata[12]);
+                    long reportstamp = (16777216L * tempdata[9] + 65536 * tempdata[10] + 256 * tempdata[11] + tempdata[12]);
 
                     // The switch in bit 0 of byte 2 is reported only when byte 2 changed and bit 1
                     // is clear. PressState follows bit 0. Its CID, 0x3F5, is 1013, right after the

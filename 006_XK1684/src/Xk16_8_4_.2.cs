@@ -1112,7 +1112,7 @@ namespace XK16_8_4
                             // 02 03 gives 66051.
                             int Index = ConnectedDeviceIndex;
                             //Cant use devices[i].Timestamp because it is not known what device sent the timestamp
-                            long timestamp = (inputreport[7] * 0x1000000) + (inputreport[8] * 0x10000) + (inputreport[9] * 0x100) + (inputreport[10]);
+                            long timestamp = (inputreport[7] * 0x1000000L) + (inputreport[8] * 0x10000) + (inputreport[9] * 0x100) + (inputreport[10]);
                             // The unit ID is refreshed from byte 1 before any event is built, so
                             // events carry the current value.
                             ConnectedDevices[Index].UnitID = inputreport[1];
@@ -2096,7 +2096,7 @@ namespace XK16_8_4
 
                             // Bytes 7..10 form the timestamp, most significant byte first: 00 00
                             // 01 00 gives 256.
-                            long timestamp = (report[7] * 0x1000000) + (report[8] * 0x10000) + (report[9] * 0x100) + (report[10]);
+                            long timestamp = (report[7] * 0x1000000L) + (report[8] * 0x10000) + (report[9] * 0x100) + (report[10]);
                             ConnectedDevices[i].UnitID = report[1];
                             // A change in byte 2 while its bit 1 is clear raises ButtonChange with
                             // CID 1017, and PressState follows bit 0.

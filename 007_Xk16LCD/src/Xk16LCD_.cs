@@ -583,7 +583,7 @@ namespace Xk16LCD
 
                         // Bytes 32-35 form a big-endian timestamp. For 0x00, 0x01, 0x02, 0x03 the
                         // value is 0x00010203 = 66051.
-                        long timestamp = newData[32] * 0x1000000 + newData[33] * 0x10000 + newData[34] * 0x100 + newData[35];
+                        long timestamp = newData[32] * 0x1000000L + newData[33] * 0x10000 + newData[34] * 0x100 + newData[35];
                         Boolean numLockState = false;
                         Boolean capsLockState = false;
                         Boolean scrollLockState = false;
@@ -2061,7 +2061,7 @@ namespace Xk16LCD
                             if (readData[2] == 0x02 || readData[2] == 0x03)
                                 GeneratedData = true;
 
-                            long TimeStamp = readData[32] * 0x1000000 + readData[33] * 0x10000 + readData[34] * 0x100 + readData[35];
+                            long TimeStamp = readData[32] * 0x1000000L + readData[33] * 0x10000 + readData[34] * 0x100 + readData[35];
                             ConnectedDevices[ConnectedDeviceIndex].UnitID = readData[1];
                             Boolean NumLockState = false;
                             Boolean CapsLockState = false;
@@ -2745,7 +2745,7 @@ namespace Xk16LCD
                 // range is -128 to 127.
                 writeData[3] = (byte)MouseX;
                 writeData[4] = (byte)MouseY;
-                writeData[5] = (byte)WheelY;
+                writeData[6] = (byte)WheelY;
 
                 int retval = 404;
                 while (retval == 404)
