@@ -980,6 +980,7 @@ namespace XK16_8_4
                     testform.TopMost = true;
                     testform.TopLevel = true;
                     MessageBox.Show(testform, "The 4 entered K bytes must be between 1 and 254", "Out Of Range", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    testform.Dispose();
                     return;
                 }
                 int i = ConnectedDevices[ConnectedDeviceIndex].PieHandle;
@@ -2542,8 +2543,8 @@ namespace XK16_8_4
             }
         }
         /// <summary>
-        /// When sited in a designer host, the root component becomes the parent control, so the
-        /// form that holds the component receives the device messages.
+        /// When sited in a designer host, a root component that is a ContainerControl becomes the
+        /// parent control, so the form that holds the component receives the device messages.
         /// </summary>
         public override ISite Site
         {
@@ -2560,7 +2561,10 @@ namespace XK16_8_4
                     return;
                 }
                 IComponent componentHost = host.RootComponent;
-                ContainerControl = componentHost as ContainerControl;
+                if (componentHost is ContainerControl)
+                {
+                    ContainerControl = componentHost as ContainerControl;
+                }
             }
         }
         /// <summary>
@@ -2624,7 +2628,7 @@ namespace XK16_8_4
                         break;
                     case WM_DEVICECHANGE:
                         int devicetype = (int)m.WParam;
-                        int lparam = (int)m.LParam;
+                        long lparam = (long)m.LParam;
                         if (devicetype == DBT_DEVICEARRIVAL)
                         {
                             // Offset 4 is the device type field that follows the size in the
