@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using PIEHid32Net;
 using Xunit;
@@ -292,6 +293,11 @@ public class Xk16LCDTests
 			expected[4] = (byte)'H';
 			expected[5] = (byte)'i';
 			Assert.Equal(expected, Keypad.Last(unit, 20));
+			Assert.Equal(0, unit.Received[unit.Received.Count - 1][20]);
+
+			// Only the 16 display positions take text; the rest of a longer message is dropped.
+			keypad.SetLCDRow(0, 1, 1, "0123456789ABCDEFGHIJ");
+			Assert.Equal(Encoding.ASCII.GetBytes("0123456789ABCDEF"), Keypad.Last(unit, 20).Skip(4).ToArray());
 			Assert.Equal(0, unit.Received[unit.Received.Count - 1][20]);
 		}
 		finally

@@ -200,7 +200,7 @@ namespace Xk12Jog
                                             //PID selection testing
                                             if ((owner._TargetProductID != -1) && (convertedPID != owner._TargetProductID))
                                             {
-                                                return;
+                                                break;
                                             }
 
                                             int enumerationTries = 0;

@@ -2654,7 +2654,7 @@ namespace XK16_8_4
                                             int convertedPID = Convert.ToInt32(xkeychar, 16);
                                             if ((owner._TargetProductID != -1) && (convertedPID != owner._TargetProductID))
                                             {
-                                                return;
+                                                break;
                                             }
                                             // The device may not enumerate as soon as it arrives,
                                             // so Enumerate is retried every 200 ms until the

@@ -1555,7 +1555,8 @@ namespace Xk16LCD
                     writeData[i] = 0x20;
                 }
 
-                for (int i = 0; i < Message.Length; i++)
+                // Characters past the 16 display positions are dropped.
+                for (int i = 0; i < Message.Length && i < 16; i++)
                 {
                     // Each char is cast to byte, keeping only its low 8 bits. A null Message
                     // throws before anything is written.
@@ -1935,6 +1936,7 @@ namespace Xk16LCD
                     myform.TopMost = true;
                     myform.TopLevel = true;
                     MessageBox.Show(myform, "The 4 entered K bytes must be between 1 and 254", "Out Of Range", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    myform.Dispose();
                     return;
                 }
 
@@ -3554,7 +3556,7 @@ namespace Xk16LCD
                                                 // When a TargetProductID is set, arrivals of other
                                                 // products are ignored.
                                                 if (owner._TargetProductID != -1 && devicenum != owner._TargetProductID)
-                                                    return;
+                                                    break;
 
                                                 int cnt = 0;
 
@@ -3622,8 +3624,8 @@ namespace Xk16LCD
         /// </summary>
         public override ISite Site
         {
-            // At design time, the designer host's root component becomes ContainerControl, so
-            // device notifications are hooked without code.
+            // At design time, the designer host's root component, when it is a ContainerControl,
+            // becomes ContainerControl, so device notifications are hooked without code.
             set
             {
                 base.Site = value;
@@ -3636,7 +3638,8 @@ namespace Xk16LCD
                     return;
 
                 IComponent component = designer.RootComponent;
-                this.ContainerControl = component as ContainerControl;
+                if (component is ContainerControl)
+                    this.ContainerControl = component as ContainerControl;
             }
         }
 
