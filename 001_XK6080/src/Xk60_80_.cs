@@ -332,6 +332,7 @@ namespace XK_60_80
 					if (removed != -1)
 					{
 						removeddevice.UnitID = ConnectedDevices[removed].UnitID;
+						removeddevice.PieHandle = devHandle;
 
 						ConnectedDevices[removed].PieHandle = -1;
 						ConnectedDevices[removed].Pid = -1;
@@ -1148,6 +1149,7 @@ namespace XK_60_80
 					TopMostForm.TopMost = true;
 					TopMostForm.TopLevel = true;
 					MessageBox.Show(TopMostForm, "The 4 entered K bytes must be between 1 and 254", "Out Of Range", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					TopMostForm.Dispose();
 					return;
 				}
 
@@ -3729,7 +3731,7 @@ namespace XK_60_80
 											{
 												if (pid != owner._TargetProductID)
 												{
-													return;
+													break;
 												}
 											}
 											// Enumerate is retried up to eleven times, 200 ms
@@ -3826,7 +3828,7 @@ namespace XK_60_80
 				}
 
 				// Only a site that offers IDesignerHost gets past this point, and its root
-				// component becomes ContainerControl.
+				// component becomes ContainerControl when it is one.
 				IDesignerHost host = (IDesignerHost)(value.GetService(typeof(IDesignerHost)));
 				if (host == null)
 				{
@@ -3835,7 +3837,10 @@ namespace XK_60_80
 
 				IComponent rootComponent = host.RootComponent;
 
-				ContainerControl = rootComponent as ContainerControl;
+				if (rootComponent is ContainerControl)
+				{
+					ContainerControl = rootComponent as ContainerControl;
+				}
 			}
 		}
 	}

@@ -330,6 +330,7 @@ namespace Xk12Jog
                     if (connecteddeviceindex != -1)
                     {
                         removeddevice.UnitID = ConnectedDevices[connecteddeviceindex].UnitID;
+                        removeddevice.PieHandle = sourceindex;
                         // The entry is marked with -1 so that the compaction below drops it.
                         ConnectedDevices[connecteddeviceindex].PieHandle = -1;
                         ConnectedDevices[connecteddeviceindex].Pid = -1;

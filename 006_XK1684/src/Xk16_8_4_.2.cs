@@ -40,8 +40,7 @@ namespace XK16_8_4
             {
                 Enumerate();
             }
-            // HandlePIEHidError fills Pid, OEMVersion and UnitID but never PieHandle, so an unplug
-            // event always carries -1 as its handle.
+            // HandlePIEHidError fills these in for the unit it removes.
             removeddevice.PieHandle = -1;
             removeddevice.Pid = -1;
             removeddevice.UnitID = -1;
@@ -96,6 +95,7 @@ namespace XK16_8_4
                         // The entry is cleared to -1 so the filter below drops it. Clearing all
                         // four fields also keeps it from matching any later handle check.
                         removeddevice.UnitID = ConnectedDevices[ConnectedDeviceIndex].UnitID;
+                        removeddevice.PieHandle = DeviceIndex;
                         ConnectedDevices[ConnectedDeviceIndex].PieHandle = -1;
                         ConnectedDevices[ConnectedDeviceIndex].Pid = -1;
                         ConnectedDevices[ConnectedDeviceIndex].UnitID = -1;

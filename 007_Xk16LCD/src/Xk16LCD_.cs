@@ -472,6 +472,7 @@ namespace Xk16LCD
                         if (connecteddeviceindex != -1)
                         {
                             removeddevice.UnitID = ConnectedDevices[connecteddeviceindex].UnitID;
+                            removeddevice.PieHandle = pieindex;
 
                             // Marks the entry with -1 in PieHandle, the same marker every other
                             // method checks, before the compaction below drops it.
@@ -524,8 +525,7 @@ namespace Xk16LCD
                 args.PID = removeddevice.Pid;
                 args.UID = removeddevice.UnitID;
                 args.OEMVersionID = removeddevice.OEMVersion;
-                // removeddevice.PieHandle is set to -1 in the constructor and nothing here changes
-                // it, so unplug arguments always carry -1 as PIEHandle.
+                // PIEHandle is the removed unit's position in devices, as in its plug event.
                 args.PIEHandle = removeddevice.PieHandle;
                 OnDeviceUnPlug(args);
                 disconnecteddevice = false;
