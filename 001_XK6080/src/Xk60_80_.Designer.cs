@@ -17,6 +17,8 @@ namespace XK_60_80
 			{
 				components.Dispose();
 			}
+			UnregisterDeviceNotification(deviceNotificationHandle);
+			deviceNotificationHandle = System.IntPtr.Zero;
 			base.Dispose(disposing);
 		}
 

@@ -71,9 +71,10 @@ namespace XK_60_80
 		[System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
 		protected static extern bool UnregisterDeviceNotification(IntPtr hHandle);
 		/// <summary>
-		/// Holds the handle from the most recent registration by any instance.
+		/// Holds the handle of this instance's registration, released when it registers again
+		/// or is disposed.
 		/// </summary>
-		protected static IntPtr deviceNotificationHandle;
+		protected IntPtr deviceNotificationHandle;
 
 
 		/// <summary>
@@ -3674,6 +3675,7 @@ namespace XK_60_80
 			dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
 			// This flag covers every interface class, so ClassGuid is not filled in. Arrivals are
 			// narrowed in WndProc by the device path instead.
+			UnregisterDeviceNotification(deviceNotificationHandle);
 			deviceNotificationHandle = RegisterDeviceNotification(parentControl.Handle, dbi, DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
 		}
 		private MessageSnooper snooper;

@@ -37,7 +37,7 @@ namespace Xk12Jog
         private OnShuttleHandler _OnShuttleChange;
 
         //Used for Device Notifications
-        protected static IntPtr deviceNotificationHandle;
+        protected IntPtr deviceNotificationHandle;
         /// <summary>
         /// These fields are static and shared by every instance of the component. An Enumerate on
         /// any instance replaces devices for all of them, and PieHandle values are indexes into
@@ -2818,8 +2818,9 @@ namespace Xk12Jog
             dbi.Size = size;
             dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
             // With DEVICE_NOTIFY_ALL_INTERFACE_CLASSES, ClassGuid is ignored and arrivals of every
-            // interface class are sent. The VID and PID filter is done in MessageSnooper. The
-            // handle is static, so a later instance overwrites it.
+            // interface class are sent. The VID and PID filter is done in MessageSnooper. An
+            // earlier registration of this instance is released first.
+            UnregisterDeviceNotification(deviceNotificationHandle);
             deviceNotificationHandle = RegisterDeviceNotification(parentControl.Handle, dbi, Xk12Jog_.DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
         }
 
@@ -2852,14 +2853,14 @@ namespace Xk12Jog
                     return;
 
                 // The designer host's root component, usually the form being designed, becomes the
-                // parent for device notifications. If the root is not a ContainerControl, null is
-                // passed on to the ContainerControl setter.
+                // parent for device notifications. A root that is not a ContainerControl is skipped.
                 IDesignerHost service = value.GetService(typeof(IDesignerHost)) as IDesignerHost;
                 if (service == null)
                     return;
 
                 IComponent componentHost = service.RootComponent;
-                ContainerControl = componentHost as ContainerControl;
+                if (componentHost is ContainerControl)
+                    ContainerControl = componentHost as ContainerControl;
             }
         }
 
@@ -2923,6 +2924,8 @@ namespace Xk12Jog
             {
                 components.Dispose();
             }
+            UnregisterDeviceNotification(deviceNotificationHandle);
+            deviceNotificationHandle = IntPtr.Zero;
             base.Dispose(disposing);
         }
         #endregion

@@ -2582,7 +2582,9 @@ namespace XK16_8_4
             dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
 
             // With the all-interface-classes flag, notices for every interface class reach the
-            // window, and MessageSnooper does the filtering.
+            // window, and MessageSnooper does the filtering. An earlier registration of this
+            // instance is released first.
+            UnregisterDeviceNotification(deviceNotificationHandle);
             deviceNotificationHandle = RegisterDeviceNotification(parentControl.Handle, dbi, DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
 
 

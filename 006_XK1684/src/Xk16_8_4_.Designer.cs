@@ -12,6 +12,8 @@ namespace XK16_8_4
             {
                 components.Dispose();
             }
+            UnregisterDeviceNotification(deviceNotificationHandle);
+            deviceNotificationHandle = System.IntPtr.Zero;
             base.Dispose(disposing);
         }
     }

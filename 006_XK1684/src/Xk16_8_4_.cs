@@ -67,7 +67,7 @@ namespace XK16_8_4
             public string dbcc_name1;
         }
 
-        protected static IntPtr deviceNotificationHandle;
+        protected IntPtr deviceNotificationHandle;
 
         protected static DeviceBroadcastInterface dbi = new DeviceBroadcastInterface();
 

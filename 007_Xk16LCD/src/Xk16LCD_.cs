@@ -199,11 +199,11 @@ namespace Xk16LCD
         }
 
         /// <summary>
-        /// The filter, the notification handle and the devices array are static, so every instance
-        /// of the component shares them.
+        /// The filter and the devices array are static, so every instance of the component shares
+        /// them. The notification handle is each instance's own.
         /// </summary>
         protected static DeviceBroadcastInterface dbi = new DeviceBroadcastInterface();
-        protected static IntPtr deviceNotificationHandle;
+        protected IntPtr deviceNotificationHandle;
         /// <summary>
         /// PieHandle values index into this array. Each Enumerate call, from any instance, replaces
         /// it.
@@ -3490,8 +3490,8 @@ namespace Xk16LCD
             dbi.Size = size;
             dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
 
-            // The handle is kept in a static field, so the last instance to get a parent handle
-            // overwrites it.
+            // An earlier registration of this instance is released first.
+            UnregisterDeviceNotification(deviceNotificationHandle);
             deviceNotificationHandle = RegisterDeviceNotification(parentControl.Handle, dbi, DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
         }
 		#endregion
@@ -3663,6 +3663,8 @@ namespace Xk16LCD
             {
                 components.Dispose();
             }
+            UnregisterDeviceNotification(deviceNotificationHandle);
+            deviceNotificationHandle = IntPtr.Zero;
             base.Dispose(disposing);
         }
 
