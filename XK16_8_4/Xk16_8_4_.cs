@@ -140,7 +140,7 @@ namespace XK16_8_4
         {
             List<int> locs = new List<int>();
             VALID_DEVICES[] prevconnected = null;
-            bool devicefound = false;
+            bool firstenum = false;
             // The old list is copied before it is cleared. The copy is used only to decide which
             // entries count as newly plugged.
             if ((ConnectedDevices != null) && (ConnectedDevices.Count() > 0))
@@ -172,7 +172,7 @@ namespace XK16_8_4
             {
                 // No earlier list means a first enumeration. Unless IsPluginEnum is set, that
                 // enumeration raises no DevicePlug events.
-                devicefound = true;
+                firstenum = true;
             }
             // Cleared before enumerating. Every early return leaves ConnectedDevices null, and the
             // timer then reads nothing.
@@ -267,17 +267,17 @@ namespace XK16_8_4
                 }
             }
 
-            List<int> lockedpiehandles = new List<int>();
-            List<int> lockeduids = new List<int>();
-            List<int> lockedversions = new List<int>();
-            List<bool> lockedislocked = new List<bool>();
+            List<int> piehandles = new List<int>();
+            List<int> uids = new List<int>();
+            List<int> firmwareversions = new List<int>();
+            List<bool> lockstates = new List<bool>();
             if (locs.Count > 0)
             {
                 for (int j = 0; j < locs.Count(); j++)
                 {
-                    int piehandle = -1;
-                    int pieuid = -1;
-                    bool pieislocked = false;
+                    int uid = -1;
+                    int firmwareversion = -1;
+                    bool islocked = false;
 
                     int i = locs[j];
                     byte[] outputreport = new byte[devices[i].WriteLength];
@@ -323,28 +323,28 @@ namespace XK16_8_4
                         }
                         // Byte 1 of the reply ends up in UnitID and byte 11 in FirmwareVersion. If
                         // no 214 reply arrived, both come from whatever the buffer last held.
-                        piehandle = inputreport[1];
-                        pieuid = inputreport[11];
+                        uid = inputreport[1];
+                        firmwareversion = inputreport[11];
                         // The top nibble of the last byte gives the lock state: 0xF means locked
                         // and 0x0 means unlocked. Any other nibble leaves the flag false. Example:
                         // 0xF3 is locked, 0x03 is unlocked, and 0x53 also counts as unlocked.
                         if ((inputreport[devices[i].ReadLength - 1] & 0xf0) == 0xf0)
                         {
-                            pieislocked = true;
+                            islocked = true;
                         }
                         else if ((inputreport[devices[i].ReadLength - 1] & 0xf0) == 0x0)
                         {
-                            pieislocked = false;
+                            islocked = false;
                         }
 
                         // The unit filter compares TargetUnitID with byte 1 of the reply. An
                         // interface that fails it is closed here and left out.
-                        if (((_TargetUnitID == -1) || (_TargetUnitID == piehandle)))
+                        if (((_TargetUnitID == -1) || (_TargetUnitID == uid)))
                         {
-                            lockedpiehandles.Add(locs[j]);
-                            lockeduids.Add(piehandle);
-                            lockedversions.Add(pieuid);
-                            lockedislocked.Add(pieislocked);
+                            piehandles.Add(locs[j]);
+                            uids.Add(uid);
+                            firmwareversions.Add(firmwareversion);
+                            lockstates.Add(islocked);
                         }
                         else
                         {
@@ -355,15 +355,15 @@ namespace XK16_8_4
                 }
             }
             // If no interface survives, ConnectedDevices stays null.
-            if (lockedpiehandles.Count() > 0)
+            if (piehandles.Count() > 0)
             {
-                ConnectedDevices = new VALID_DEVICES[lockedpiehandles.Count()];
-                for (int j = 0; j < lockedpiehandles.Count(); j++)
+                ConnectedDevices = new VALID_DEVICES[piehandles.Count()];
+                for (int j = 0; j < piehandles.Count(); j++)
                 {
-                    ConnectedDevices[j].PieHandle = lockedpiehandles[j];
-                    ConnectedDevices[j].Pid = devices[lockedpiehandles[j]].Pid;
+                    ConnectedDevices[j].PieHandle = piehandles[j];
+                    ConnectedDevices[j].Pid = devices[piehandles[j]].Pid;
 
-                    int Verstemp = devices[lockedpiehandles[j]].Version;
+                    int Verstemp = devices[piehandles[j]].Version;
                     // Version arrives signed, and adding 0x10000 maps negatives into 0..65535.
                     // Example: -1 becomes 65535 and -32768 becomes 32768.
                     if (Verstemp < 0)
@@ -371,9 +371,9 @@ namespace XK16_8_4
                         Verstemp = 0x10000 + Verstemp;
                     }
                     ConnectedDevices[j].OEMVersion = Verstemp;
-                    ConnectedDevices[j].ReadLength = devices[lockedpiehandles[j]].ReadLength;
-                    ConnectedDevices[j].WriteLength = devices[lockedpiehandles[j]].WriteLength;
-                    ConnectedDevices[j].ProductString = devices[lockedpiehandles[j]].ProductString;
+                    ConnectedDevices[j].ReadLength = devices[piehandles[j]].ReadLength;
+                    ConnectedDevices[j].WriteLength = devices[piehandles[j]].WriteLength;
+                    ConnectedDevices[j].ProductString = devices[piehandles[j]].ProductString;
                     // lastdata starts all zero, so a key already held when the first report
                     // arrives is reported as a press.
                     ConnectedDevices[j].lastdata = new byte[ConnectedDevices[j].ReadLength];
@@ -381,9 +381,9 @@ namespace XK16_8_4
                     {
                         ConnectedDevices[j].lastdata[k] = 0x0;
                     }
-                    ConnectedDevices[j].UnitID = lockeduids[j];
-                    ConnectedDevices[j].FirmwareVersion = lockedversions[j];
-                    ConnectedDevices[j].IsDeviceLock = lockedislocked[j];
+                    ConnectedDevices[j].UnitID = uids[j];
+                    ConnectedDevices[j].FirmwareVersion = firmwareversions[j];
+                    ConnectedDevices[j].IsDeviceLock = lockstates[j];
                     // This component is registered for the interface so HID errors, including the
                     // disconnect code, reach HandlePIEHidError.
                     devices[ConnectedDevices[j].PieHandle].SetErrorCallback(this);
@@ -393,10 +393,10 @@ namespace XK16_8_4
                 // IsPluginEnum is cleared here, and the arrival loop sets it again before each
                 // attempt. A unit already listed by an earlier attempt matches prevconnected and
                 // raises nothing, so each new unit is announced once.
-                if ((devicefound == false) || (IsPluginEnum))
+                if ((firstenum == false) || (IsPluginEnum))
                 {
                     IsPluginEnum = false;
-                    for (int j = 0; j < lockedpiehandles.Count(); j++)
+                    for (int j = 0; j < piehandles.Count(); j++)
                     {
                         int PID = ConnectedDevices[j].Pid;
                         int UID = ConnectedDevices[j].UnitID;
@@ -710,27 +710,27 @@ namespace XK16_8_4
                 {
                     return;
                 }
-                int xktemp = -1;
+                int backlightID = -1;
                 switch (ButtonID)
                 {
-                    case 1: xktemp = 0; break;
-                    case 2: xktemp = 1; break;
-                    case 3: xktemp = 2; break;
-                    case 4: xktemp = 3; break;
-                    case 5: xktemp = 4; break;
-                    case 6: xktemp = 5; break;
+                    case 1: backlightID = 0; break;
+                    case 2: backlightID = 1; break;
+                    case 3: backlightID = 2; break;
+                    case 4: backlightID = 3; break;
+                    case 5: backlightID = 4; break;
+                    case 6: backlightID = 5; break;
 
-                    case 7: xktemp = 8; break;
-                    case 8: xktemp = 9; break;
-                    case 9: xktemp = 10; break;
-                    case 10: xktemp = 11; break;
-                    case 11: xktemp = 12; break;
-                    case 12: xktemp = 13; break;
+                    case 7: backlightID = 8; break;
+                    case 8: backlightID = 9; break;
+                    case 9: backlightID = 10; break;
+                    case 10: backlightID = 11; break;
+                    case 11: backlightID = 12; break;
+                    case 12: backlightID = 13; break;
 
-                    case 13: xktemp = 16; break;
-                    case 14: xktemp = 17; break;
-                    case 15: xktemp = 18; break;
-                    case 16: xktemp = 19; break;
+                    case 13: backlightID = 16; break;
+                    case 14: backlightID = 17; break;
+                    case 15: backlightID = 18; break;
+                    case 16: backlightID = 19; break;
                 }
                 if ((TargetProductID != ConnectedDevices[ConnectedDeviceIndex].Pid) && (TargetProductID != -1))
                 {
@@ -762,7 +762,7 @@ namespace XK16_8_4
                     if ((ButtonID >= 1) && (ButtonID <= 16))
                     {
                         outputreport[1] = 0xb5; //set backlight state
-                        outputreport[2] = (byte)xktemp; //backlight ID to set
+                        outputreport[2] = (byte)backlightID; //backlight ID to set
                         outputreport[3] = (byte)State; //backlight state 
                         int resultcode = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                         while (resultcode == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
@@ -2072,18 +2072,18 @@ namespace XK16_8_4
                         {
                             return;
                         }
-                        int DefaultHandle = ConnectedDevices[i].PieHandle;
+                        int handle = ConnectedDevices[i].PieHandle;
                         byte[] report = null;
                         // The loop drains every report queued for this interface. report starts
                         // null and is filled by ReadData.
-                        while (devices[DefaultHandle].ReadData(ref report) == (int)PIEDevice.ErrorCodes.NO_ERROR)
+                        while (devices[handle].ReadData(ref report) == (int)PIEDevice.ErrorCodes.NO_ERROR)
                         {
-                            if ((TargetProductID != devices[DefaultHandle].Pid) && (TargetProductID != -1))
+                            if ((TargetProductID != devices[handle].Pid) && (TargetProductID != -1))
                             {
                                 break;
                             }
 
-                            bool isBitStream = false;
+                            bool isGeneratedReport = false;
                             // A report whose byte 2 is above 3 ends the tick. Reports still queued
                             // are read on the next tick.
                             if (report[2] > 3)
@@ -2092,7 +2092,7 @@ namespace XK16_8_4
                             }
                             if ((report[2] == 2) || (report[2] == 3))
                             {
-                                isBitStream = true;
+                                isGeneratedReport = true;
                             }
 
                             // Bytes 7..10 form the timestamp, most significant byte first: 00 00
@@ -2135,7 +2135,7 @@ namespace XK16_8_4
                                     tempevent.CID = corBID;
                                     tempevent.PIEHandle = ConnectedDevices[i].PieHandle;
                                     tempevent.PressState = flag;
-                                    tempevent.GeneratedData = isBitStream;
+                                    tempevent.GeneratedData = isGeneratedReport;
                                     tempevent.TimeStamp = timestamp;
                                     tempevent.ButtonStates = GetButtonStates(report, i);
                                     if (ButtonChange != null)
@@ -2149,7 +2149,7 @@ namespace XK16_8_4
 
                             // Byte 2 values 2 and 3 raise GenerateReportData with CID 0 for every
                             // such report.
-                            if (isBitStream)
+                            if (isGeneratedReport)
                             {
                                 bool isAlt = false;
                                 bool isControl = false;
@@ -2167,7 +2167,7 @@ namespace XK16_8_4
                                 tempevent.CID = 0;
                                 tempevent.PIEHandle = ConnectedDevices[i].PieHandle;
                                 tempevent.PressState = false;
-                                tempevent.GeneratedData = isBitStream;
+                                tempevent.GeneratedData = isGeneratedReport;
                                 tempevent.TimeStamp = timestamp;
                                 tempevent.ButtonStates = GetButtonStates(report, i);
                                 if (GenerateReportData != null)
@@ -2282,7 +2282,7 @@ namespace XK16_8_4
                                         tempevent.CID = corBID;
                                         tempevent.PIEHandle = ConnectedDevices[i].PieHandle;
                                         tempevent.PressState = true;
-                                        tempevent.GeneratedData = isBitStream;
+                                        tempevent.GeneratedData = isGeneratedReport;
                                         tempevent.TimeStamp = timestamp;
                                         tempevent.ButtonStates = GetButtonStates(report, i);
                                         if (ButtonChange != null)
@@ -2366,7 +2366,7 @@ namespace XK16_8_4
                                         tempevent.CID = corBID;
                                         tempevent.PIEHandle = ConnectedDevices[i].PieHandle;
                                         tempevent.PressState = false;
-                                        tempevent.GeneratedData = isBitStream;
+                                        tempevent.GeneratedData = isGeneratedReport;
                                         tempevent.TimeStamp = timestamp;
                                         tempevent.ButtonStates = GetButtonStates(report, i);
                                         if (ButtonChange != null)
@@ -2378,7 +2378,7 @@ namespace XK16_8_4
                             }
                             // The copy runs last so every comparison above uses the previous
                             // report.
-                            for (int y = 0; y < devices[DefaultHandle].ReadLength; y++)
+                            for (int y = 0; y < devices[handle].ReadLength; y++)
                             {
                                 ConnectedDevices[i].lastdata[y] = report[y];
                             }
@@ -2629,31 +2629,30 @@ namespace XK16_8_4
                         ReleaseHandle();
                         break;
                     case WM_DEVICECHANGE:
-                        int devicetype = (int)m.WParam;
-                        long lparam = (long)m.LParam;
-                        if (devicetype == DBT_DEVICEARRIVAL)
+                        int eventtype = (int)m.WParam;
+                        if (eventtype == DBT_DEVICEARRIVAL)
                         {
                             // Offset 4 is the device type field that follows the size in the
                             // broadcast header. Only interface notices carry a device path.
-                            int test = Marshal.ReadInt32(m.LParam, 4);
-                            switch (test)
+                            int devicetype = Marshal.ReadInt32(m.LParam, 4);
+                            switch (devicetype)
                             {
                                 case DBT_DEVTYP_DEVICEINTERFACE:
-                                    DEV_BROADCAST_DEVICEINTERFACE red = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
-                                    string devicePathName = red.dbcc_name1;
+                                    DEV_BROADCAST_DEVICEINTERFACE devinterface = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
+                                    string devicePathName = devinterface.dbcc_name1;
 
                                     // The path is upper-cased so the match ignores case. The four
                                     // characters after "PID_" are the product ID in hex.
                                     if (devicePathName.ToUpper().IndexOf("USB#VID_05F3") != -1)
                                     {
                                         int offset = devicePathName.ToUpper().IndexOf("PID_");
-                                        string xkeychar = devicePathName.Substring(offset + 4, 4).ToUpper();
+                                        string pidtext = devicePathName.Substring(offset + 4, 4).ToUpper();
                                         // These are the six openable PIDs in hex: 0419 is 1049,
                                         // 041B is 1051, 0467 is 1127, 0469 is 1129, 046A is 1130
                                         // and 046C is 1132.
-                                        if ((xkeychar == "0419") || (xkeychar == "041B") || (xkeychar == "0467") || (xkeychar == "0469") || (xkeychar == "046A") || (xkeychar == "046C"))
+                                        if ((pidtext == "0419") || (pidtext == "041B") || (pidtext == "0467") || (pidtext == "0469") || (pidtext == "046A") || (pidtext == "046C"))
                                         {
-                                            int convertedPID = Convert.ToInt32(xkeychar, 16);
+                                            int convertedPID = Convert.ToInt32(pidtext, 16);
                                             if ((owner._TargetProductID != -1) && (convertedPID != owner._TargetProductID))
                                             {
                                                 break;
