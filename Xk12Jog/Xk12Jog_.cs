@@ -179,8 +179,7 @@ namespace Xk12Jog
 
                             switch (devType)
                             {
-                                //DBT_DEVTYP_DEVICEINTERFACE = 5
-                                case 5:
+                                case DBT_DEVTYP_DEVICEINTERFACE:
                                     //Marshal data from the callback into the DEV_BROADCAST_DEVICEINTERFACE structure
                                     DEV_BROADCAST_DEVICEINTERFACE devInterface;
                                     devInterface = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
@@ -363,8 +362,8 @@ namespace Xk12Jog
                     }
 
                     // The unplug event is not raised here. timer1_Tick raises it on its next tick,
-                    // on the UI thread. Only Pid and UnitID are recorded, so the event's PIEHandle
-                    // keeps the value -1 set in the constructor.
+                    // on the UI thread. Its PIEHandle is the unit's position in devices, as in its
+                    // plug event.
                     disconnecteddevice = true;
                 }
             }
@@ -554,41 +553,41 @@ namespace Xk12Jog
                     int validversion = -1;
                     
                     int dev = indexOfConnectedDevices[i];
-                    byte[] inreport = new byte[devices[dev].WriteLength];
+                    byte[] outputreport = new byte[devices[dev].WriteLength];
 
                     for (int k = 0; k < devices[dev].WriteLength; k++)
                     {
-                        inreport[k] = 0;
+                        outputreport[k] = 0;
                     }
 
-                    inreport[0] = 0;
+                    outputreport[0] = 0;
                     // Asks the unit for its status. The reply carries 0xD6 in byte 2, the unit ID
                     // in byte 1 and the firmware version in byte 11.
-                    inreport[1] = 0xD6; 
+                    outputreport[1] = 0xD6; 
 
                     int res = 404;
                     // WriteData is repeated for as long as it returns 404. Every device command in
                     // this class follows this pattern.
                     while (res == 404)
                     {
-                        res = devices[dev].WriteData(inreport);
+                        res = devices[dev].WriteData(outputreport);
                     }
 
-                    byte[] outreport = null;
+                    byte[] inputreport = null;
                     int retries = 0;                                        
 
                     // The reply buffer is a fixed 80 bytes, independent of the device's
                     // ReadLength.
-                    outreport = new byte[80];
-                    outreport[1] = 0x00;
+                    inputreport = new byte[80];
+                    inputreport[1] = 0x00;
 
-                    int redres = devices[dev].BlockingReadData(ref outreport, 100);
+                    int redres = devices[dev].BlockingReadData(ref inputreport, 100);
                     // Keep reading until a reply with 0xD6 in byte 2 arrives. A 304 result costs
                     // 100 retries and any other read costs 1, so ten 304s in a row (10 x 100 =
                     // 1000, and the eleventh tips it over) give up, while non-matching replies
                     // allow up to 1000 further reads. Any result other than 0 or 304 leaves the
                     // loop at once.
-                    while (((redres == 0) && (outreport[2] != 0xD6)) || (redres == 304))
+                    while (((redres == 0) && (inputreport[2] != 0xD6)) || (redres == 304))
                     {
                         if (redres == 304)
                         {
@@ -600,14 +599,14 @@ namespace Xk12Jog
                             break;
                         }
 
-                        redres = devices[dev].BlockingReadData(ref outreport, 100);
+                        redres = devices[dev].BlockingReadData(ref inputreport, 100);
                     }
                     
                     // The unit ID and firmware version are taken from bytes 1 and 11 whether or
                     // not the loop saw the 0xD6 reply. If it gave up, they come from whatever the
                     // buffer last held.
-                    validUnitID = outreport[1];
-                    validversion = outreport[11];
+                    validUnitID = inputreport[1];
+                    validversion = inputreport[11];
 
                     if ((_TargetUnitID == -1) || (_TargetUnitID == validUnitID))
                     {
@@ -2092,7 +2091,7 @@ namespace Xk12Jog
                         break; //exit while loop
                     }
                     
-                    bool itemsdo = false;
+                    bool generateddata = false;
 
                     // A report whose byte 2 is above 3 ends the whole tick. lastdata is not
                     // updated, and units after this one are not read until the next tick.
@@ -2105,7 +2104,7 @@ namespace Xk12Jog
                     // Byte 2 equal to 2 or 3 marks the report as generated data.
                     if ((tempdata[2] == 0x2) || (tempdata[2] == 0x3))
                     {
-                        itemsdo = true;
+                        generateddata = true;
                     }
 
                     ConnectedDevices[k].UnitID = tempdata[1];   //Store UID of device
@@ -2156,7 +2155,7 @@ namespace Xk12Jog
                             e.CID = cid;
                             e.PIEHandle = ConnectedDevices[k].PieHandle;
                             e.PressState = traystatus;
-                            e.GeneratedData = itemsdo;
+                            e.GeneratedData = generateddata;
                             e.TimeStamp = reportstamp;
                             e.ButtonStates = GetButtonStates(tempdata, k);
                             if (_OnButtonChange != null)
@@ -2169,7 +2168,7 @@ namespace Xk12Jog
                     // For generated data, GenerateReportData, JogChange and ShuttleChange are
                     // raised whether or not jog or shuttle changed. This block does not set
                     // reportsend, so a changed jog or shuttle can be reported again further down.
-                    if (itemsdo == true)
+                    if (generateddata == true)
                     {
                         bool alt = false;
                         bool ctrl = false;
@@ -2196,7 +2195,7 @@ namespace Xk12Jog
                         e.CID = 0;
                         e.PIEHandle = ConnectedDevices[k].PieHandle;
                         e.PressState = false;
-                        e.GeneratedData = itemsdo;
+                        e.GeneratedData = generateddata;
                         e.TimeStamp = reportstamp;
                         e.ButtonStates = GetButtonStates(tempdata, k);
                         if (_OnGenerateReportData != null)
@@ -2208,7 +2207,7 @@ namespace Xk12Jog
                         e2.PID = ConnectedDevices[k].Pid;
                         e2.UID = ConnectedDevices[k].UnitID;
                         e2.PIEHandle = ConnectedDevices[k].PieHandle;
-                        e2.GeneratedData = itemsdo;
+                        e2.GeneratedData = generateddata;
                         e2.TimeStamp = reportstamp;
                         // Jog is passed as the raw byte 7, without sign conversion.
                         e2.Jog = tempdata[7];
@@ -2221,7 +2220,7 @@ namespace Xk12Jog
                         e3.PID = ConnectedDevices[k].Pid;
                         e3.UID = ConnectedDevices[k].UnitID;
                         e3.PIEHandle = ConnectedDevices[k].PieHandle;
-                        e3.GeneratedData = itemsdo;
+                        e3.GeneratedData = generateddata;
                         e3.TimeStamp = reportstamp;
                         e3.Shuttle = tempdata[8];
                         // Byte 8 is treated as signed except at 128: 255 becomes -1 and 129
@@ -2343,7 +2342,7 @@ namespace Xk12Jog
                                 e.CID = cid;
                                 e.PIEHandle = ConnectedDevices[k].PieHandle;
                                 e.PressState = true;
-                                e.GeneratedData = itemsdo;
+                                e.GeneratedData = generateddata;
                                 e.TimeStamp = reportstamp;
                                 e.ButtonStates = GetButtonStates(tempdata, k);
                                 if (_OnButtonChange != null)
@@ -2360,7 +2359,7 @@ namespace Xk12Jog
                                     e2.PID = pid;
                                     e2.UID = uid;
                                     e2.PIEHandle = ConnectedDevices[k].PieHandle;
-                                    e2.GeneratedData = itemsdo;
+                                    e2.GeneratedData = generateddata;
                                     e2.TimeStamp = reportstamp;
                                     e2.Jog = tempdata[7];
                                     if (_OnJogChange != null)
@@ -2376,7 +2375,7 @@ namespace Xk12Jog
                                     e3.PID = pid;
                                     e3.UID = uid;
                                     e3.PIEHandle = ConnectedDevices[k].PieHandle;
-                                    e3.GeneratedData = itemsdo;
+                                    e3.GeneratedData = generateddata;
                                     e3.TimeStamp = reportstamp;
                                     // Same sign rule as for generated reports: values above 128
                                     // have 256 subtracted.
@@ -2424,7 +2423,7 @@ namespace Xk12Jog
                                 e.CID = cid;
                                 e.PIEHandle = ConnectedDevices[k].PieHandle;
                                 e.PressState = false;
-                                e.GeneratedData = itemsdo;
+                                e.GeneratedData = generateddata;
                                 e.TimeStamp = reportstamp;
                                 e.ButtonStates = GetButtonStates(tempdata, k);
                                 if (_OnButtonChange != null)
@@ -2438,7 +2437,7 @@ namespace Xk12Jog
                                     e2.PID = pid;
                                     e2.UID = uid;
                                     e2.PIEHandle = ConnectedDevices[k].PieHandle;
-                                    e2.GeneratedData = itemsdo;
+                                    e2.GeneratedData = generateddata;
                                     e2.TimeStamp = reportstamp;
                                     e2.Jog = tempdata[7];
                                     if (_OnJogChange != null)
@@ -2454,7 +2453,7 @@ namespace Xk12Jog
                                     e3.PID = pid;
                                     e3.UID = uid;
                                     e3.PIEHandle = ConnectedDevices[k].PieHandle;
-                                    e3.GeneratedData = itemsdo;
+                                    e3.GeneratedData = generateddata;
                                     e3.TimeStamp = reportstamp;
                                     // Same sign rule: 200 arrives as -56.
                                     if (tempdata[8] > 128)
@@ -2503,7 +2502,7 @@ namespace Xk12Jog
                         e2.PID = ConnectedDevices[k].Pid;
                         e2.UID = ConnectedDevices[k].UnitID;
                         e2.PIEHandle = ConnectedDevices[k].PieHandle;
-                        e2.GeneratedData = itemsdo;
+                        e2.GeneratedData = generateddata;
                         e2.TimeStamp = reportstamp;
                         e2.Jog = tempdata[7];
                         if(_OnJogChange!=null)
@@ -2536,7 +2535,7 @@ namespace Xk12Jog
                         e3.PID = ConnectedDevices[k].Pid;
                         e3.UID = ConnectedDevices[k].UnitID;
                         e3.PIEHandle = ConnectedDevices[k].PieHandle;
-                        e3.GeneratedData = itemsdo;
+                        e3.GeneratedData = generateddata;
                         e3.TimeStamp = reportstamp;
                         e3.ShuttleRaw = tempdata[8];
                         // ShuttleRaw is set before Shuttle here, but both come from the same byte,
@@ -2874,47 +2873,47 @@ namespace Xk12Jog
             // Lock-free add: the combined delegate is stored only if the field still holds the one
             // it was built from, otherwise it retries. The other event accessors below follow the
             // same pattern.
-            add { OnButtonHandler handler = _OnButtonChange; OnButtonHandler chaninatetest; do { chaninatetest = handler; OnButtonHandler temp = (OnButtonHandler)Delegate.Combine(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnButtonHandler>(ref _OnButtonChange, temp, chaninatetest); } while (handler != chaninatetest); }
-            remove { OnButtonHandler handler = _OnButtonChange; OnButtonHandler chaninatetest; do { chaninatetest = handler; OnButtonHandler temp = (OnButtonHandler)Delegate.Remove(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnButtonHandler>(ref _OnButtonChange, temp, chaninatetest); } while (handler != chaninatetest); }
+            add { OnButtonHandler handler = _OnButtonChange; OnButtonHandler comparand; do { comparand = handler; OnButtonHandler temp = (OnButtonHandler)Delegate.Combine(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnButtonHandler>(ref _OnButtonChange, temp, comparand); } while (handler != comparand); }
+            remove { OnButtonHandler handler = _OnButtonChange; OnButtonHandler comparand; do { comparand = handler; OnButtonHandler temp = (OnButtonHandler)Delegate.Remove(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnButtonHandler>(ref _OnButtonChange, temp, comparand); } while (handler != comparand); }
         }
 
         public delegate void OnDeviceChangeHandler(XKeyPlugEventArgs e);
         [Description("Executed when device is plugged in.")]
         public event OnDeviceChangeHandler DevicePlug
         {
-            add { OnDeviceChangeHandler handler = _OnDevicePlug; OnDeviceChangeHandler chaninatetest; do { chaninatetest = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Combine(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDevicePlug, temp, chaninatetest); } while (handler != chaninatetest); }
-            remove { OnDeviceChangeHandler handler = _OnDevicePlug; OnDeviceChangeHandler chaninatetest; do { chaninatetest = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Remove(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDevicePlug, temp, chaninatetest); } while (handler != chaninatetest); }
+            add { OnDeviceChangeHandler handler = _OnDevicePlug; OnDeviceChangeHandler comparand; do { comparand = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Combine(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDevicePlug, temp, comparand); } while (handler != comparand); }
+            remove { OnDeviceChangeHandler handler = _OnDevicePlug; OnDeviceChangeHandler comparand; do { comparand = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Remove(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDevicePlug, temp, comparand); } while (handler != comparand); }
         }
 
         [Description("Executed when device is unplugged.")]
         public event OnDeviceChangeHandler DeviceUnplug
         {
-            add { OnDeviceChangeHandler handler = _OnDeviceUnplug; OnDeviceChangeHandler chaninatetest; do { chaninatetest = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Combine(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDeviceUnplug, temp, chaninatetest); } while (handler != chaninatetest); }
-            remove { OnDeviceChangeHandler handler = _OnDeviceUnplug; OnDeviceChangeHandler chaninatetest; do { chaninatetest = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Remove(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDeviceUnplug, temp, chaninatetest); } while (handler != chaninatetest); }
+            add { OnDeviceChangeHandler handler = _OnDeviceUnplug; OnDeviceChangeHandler comparand; do { comparand = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Combine(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDeviceUnplug, temp, comparand); } while (handler != comparand); }
+            remove { OnDeviceChangeHandler handler = _OnDeviceUnplug; OnDeviceChangeHandler comparand; do { comparand = handler; OnDeviceChangeHandler temp = (OnDeviceChangeHandler)Delegate.Remove(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnDeviceChangeHandler>(ref _OnDeviceUnplug, temp, comparand); } while (handler != comparand); }
         }
 
         public delegate void OnGenerateReportData(XKeyEventArgs e);
         [Description("Generates an input report from selected device(s).")]
         public event OnGenerateReportData GenerateReportData
         {
-            add { OnGenerateReportData handler = _OnGenerateReportData; OnGenerateReportData chaninatetest; do { chaninatetest = handler; OnGenerateReportData temp = (OnGenerateReportData)Delegate.Combine(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange(ref _OnGenerateReportData, temp, chaninatetest); } while (handler != chaninatetest); }
-            remove { OnGenerateReportData handler = _OnGenerateReportData; OnGenerateReportData chaninatetest; do { chaninatetest = handler; OnGenerateReportData temp = (OnGenerateReportData)Delegate.Remove(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange(ref _OnGenerateReportData, temp, chaninatetest); } while (handler != chaninatetest); }
+            add { OnGenerateReportData handler = _OnGenerateReportData; OnGenerateReportData comparand; do { comparand = handler; OnGenerateReportData temp = (OnGenerateReportData)Delegate.Combine(comparand, value); handler = System.Threading.Interlocked.CompareExchange(ref _OnGenerateReportData, temp, comparand); } while (handler != comparand); }
+            remove { OnGenerateReportData handler = _OnGenerateReportData; OnGenerateReportData comparand; do { comparand = handler; OnGenerateReportData temp = (OnGenerateReportData)Delegate.Remove(comparand, value); handler = System.Threading.Interlocked.CompareExchange(ref _OnGenerateReportData, temp, comparand); } while (handler != comparand); }
         }
 
         public delegate void OnJogHandler(XKeyJogArgs e);
         [Description("Executed when X-keys Jog Knob is moved.")]
         public event OnJogHandler JogChange
         {
-            add { OnJogHandler handler = _OnJogChange; OnJogHandler chaninatetest; do { chaninatetest = handler; OnJogHandler temp = (OnJogHandler)Delegate.Combine(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnJogHandler>(ref _OnJogChange, temp, chaninatetest); } while (handler != chaninatetest); }
-            remove { OnJogHandler handler = _OnJogChange; OnJogHandler chaninatetest; do { chaninatetest = handler; OnJogHandler temp = (OnJogHandler)Delegate.Remove(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnJogHandler>(ref _OnJogChange, temp, chaninatetest); } while (handler != chaninatetest); }
+            add { OnJogHandler handler = _OnJogChange; OnJogHandler comparand; do { comparand = handler; OnJogHandler temp = (OnJogHandler)Delegate.Combine(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnJogHandler>(ref _OnJogChange, temp, comparand); } while (handler != comparand); }
+            remove { OnJogHandler handler = _OnJogChange; OnJogHandler comparand; do { comparand = handler; OnJogHandler temp = (OnJogHandler)Delegate.Remove(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnJogHandler>(ref _OnJogChange, temp, comparand); } while (handler != comparand); }
         }
 
         public delegate void OnShuttleHandler(XKeyShuttleArgs e);
         [Description("Executed when X-keys Shuttle is moved.")]
         public event OnShuttleHandler ShuttleChange
         {
-            add { OnShuttleHandler handler = _OnShuttleChange; OnShuttleHandler chaninatetest; do { chaninatetest = handler; OnShuttleHandler temp = (OnShuttleHandler)Delegate.Combine(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnShuttleHandler>(ref _OnShuttleChange, temp, chaninatetest); } while (handler != chaninatetest); }
-            remove { OnShuttleHandler handler = _OnShuttleChange; OnShuttleHandler chaninatetest; do { chaninatetest = handler; OnShuttleHandler temp = (OnShuttleHandler)Delegate.Remove(chaninatetest, value); handler = System.Threading.Interlocked.CompareExchange<OnShuttleHandler>(ref _OnShuttleChange, temp, chaninatetest); } while (handler != chaninatetest); }
+            add { OnShuttleHandler handler = _OnShuttleChange; OnShuttleHandler comparand; do { comparand = handler; OnShuttleHandler temp = (OnShuttleHandler)Delegate.Combine(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnShuttleHandler>(ref _OnShuttleChange, temp, comparand); } while (handler != comparand); }
+            remove { OnShuttleHandler handler = _OnShuttleChange; OnShuttleHandler comparand; do { comparand = handler; OnShuttleHandler temp = (OnShuttleHandler)Delegate.Remove(comparand, value); handler = System.Threading.Interlocked.CompareExchange<OnShuttleHandler>(ref _OnShuttleChange, temp, comparand); } while (handler != comparand); }
         }
 
         protected override void Dispose(bool disposing)
