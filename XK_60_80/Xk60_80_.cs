@@ -2927,14 +2927,14 @@ namespace XK_60_80
 						// rest of this tick.
 						if (TargetProductID != devices[target].Pid && TargetProductID != -1) { break; }
 
-						bool pressState = false;
+						bool generatedData = false;
 						// A report whose byte 2 is above 3 ends the whole tick. It is neither
 						// evaluated nor stored in lastdata, and any further queued reports wait
 						// for the next tick.
 						if (data[2] > 3) { return; }
 						if (data[2] == 0x02 || data[2] == 0x03)
 						{
-							pressState = true;
+							generatedData = true;
 						}
 
 						// UnitID is refreshed from every report, so a UID changed by SetDeviceUID
@@ -2982,7 +2982,7 @@ namespace XK_60_80
 								e1.CID = tempCID;
 								e1.PIEHandle = ConnectedDevices[k].PieHandle;
 								e1.PressState = tempbool;
-								e1.GeneratedData = pressState;
+								e1.GeneratedData = generatedData;
 								e1.TimeStamp = tempts;
 								e1.ButtonStates = GetButtonStates(data, k);
 								if (ButtonChange != null)
@@ -2995,7 +2995,7 @@ namespace XK_60_80
 						// Bit 1 of byte 2 (values 2 and 3) marks a generated report. It raises
 						// GenerateReportData with CID 0, and the report still goes through the
 						// per-button comparison below.
-						if (pressState)
+						if (generatedData)
 						{
 							bool AltState = false, CtrlState = false, ShiftState = false;
 							if ((Control.ModifierKeys & Keys.Alt) == Keys.Alt)
@@ -3017,7 +3017,7 @@ namespace XK_60_80
 							e1.CID = 0;
 							e1.PIEHandle = ConnectedDevices[k].PieHandle;
 							e1.PressState = false;
-							e1.GeneratedData = pressState;
+							e1.GeneratedData = generatedData;
 							e1.TimeStamp = tempts;
 							e1.ButtonStates = GetButtonStates(data, k);
 							if (GenerateReportData != null)
@@ -3322,7 +3322,7 @@ namespace XK_60_80
 									e1.CID = tempCID;
 									e1.PIEHandle = ConnectedDevices[k].PieHandle;
 									e1.PressState = true;
-									e1.GeneratedData = pressState;
+									e1.GeneratedData = generatedData;
 									e1.TimeStamp = tempts;
 									e1.ButtonStates = GetButtonStates(data, k);
 									if (ButtonChange != null)
@@ -3595,7 +3595,7 @@ namespace XK_60_80
 									e1.CID = tempCID;
 									e1.PIEHandle = ConnectedDevices[k].PieHandle;
 									e1.PressState = false;
-									e1.GeneratedData = pressState;
+									e1.GeneratedData = generatedData;
 									e1.TimeStamp = tempts;
 									e1.ButtonStates = GetButtonStates(data, k);
 									if (ButtonChange != null)
