@@ -3538,17 +3538,17 @@ namespace Xk16LCD
                                     case DBT_DEVTYP_DEVICEINTERFACE:
                                         DEV_BROADCAST_DEVICEINTERFACE devBroadcastDeviceInterface = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
 
-                                        string DeviceType = devBroadcastDeviceInterface.dbcc_name1;
+                                        string DevicePath = devBroadcastDeviceInterface.dbcc_name1;
 
                                         // Device paths have the form
                                         // "\\?\USB#VID_xxxx&PID_yyyy#...". Only paths with this
                                         // vendor ID go on. The four characters after "PID_" are
                                         // the product ID, so "PID_052A" gives "052A", which parses
                                         // to 0x52A.
-                                        if (DeviceType.ToUpper().IndexOf("USB#VID_05F3") != -1)
+                                        if (DevicePath.ToUpper().IndexOf("USB#VID_05F3") != -1)
                                         {
-                                            int pidindex = DeviceType.ToUpper().IndexOf("PID_");
-                                            string deviceid = DeviceType.Substring(pidindex + 4, 4).ToUpper();
+                                            int pidindex = DevicePath.ToUpper().IndexOf("PID_");
+                                            string deviceid = DevicePath.Substring(pidindex + 4, 4).ToUpper();
 
                                             if (deviceid == "0524" || deviceid == "0525" || deviceid == "0526" || deviceid == "0527" || deviceid == "0528" || deviceid == "0529" || deviceid == "052A")
                                             {
@@ -3649,7 +3649,7 @@ namespace Xk16LCD
         private object _Tag;
         #endregion
 
-        #region Nothing
+        #region Disposal and designer code
 
         /// <summary>
         /// Releases the unmanaged resources used by the component and optionally releases the managed resources.
