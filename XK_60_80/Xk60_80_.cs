@@ -489,8 +489,8 @@ namespace XK_60_80
 					}
 					reportdata[0] = 0x00; //Report ID
 					reportdata[1] = 0xD6; //Command Byte
-					int wait = 404;
-					while (wait == 404)
+					int wait = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+					while (wait == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 					{
 						wait = devices[target].WriteData(reportdata); //Request UID, OEM, Etc
 					}
@@ -504,9 +504,9 @@ namespace XK_60_80
 					// counts 100 against the budget of 1000 and any other unmatched report counts
 					// 1, so about ten 304 results or a thousand stray reports end the wait. Any
 					// other nonzero result stops the loop at once.
-					while ((success == 0 && reportdataretrieval[2] != 0xD6) || success == 304)
+					while ((success == 0 && reportdataretrieval[2] != 0xD6) || success == (int)PIEDevice.ErrorCodes.INTERFACE_CLAIMED)
 					{
-						if (success == 304)
+						if (success == (int)PIEDevice.ErrorCodes.INTERFACE_CLAIMED)
 						{
 							count += 99;
 						}
@@ -676,10 +676,10 @@ namespace XK_60_80
 				message[1] = 0xBD;
 				message[2] = (byte)UID;
 
-				int success = 404;
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
 				// WriteData is repeated as long as it returns 404, with no limit, so the call
 				// blocks until another result comes back. Every command method uses this loop.
-				while (success == 404)
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -741,8 +741,8 @@ namespace XK_60_80
 					message[2] = (byte)(OEMID);
 					message[3] = (byte)(OEMID >> 8);
 
-					int success = 404;
-					while (success == 404)
+					int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+					while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 					{
 						success = devices[target].WriteData(message);
 					}
@@ -760,8 +760,8 @@ namespace XK_60_80
 						message[2] = 0x00;
 						message[3] = 0x00;
 
-						success = 404;
-						while (success == 404)
+						success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+						while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 						{
 							success = devices[target].WriteData(message);
 						}
@@ -817,8 +817,8 @@ namespace XK_60_80
 					message[3] = 0x02;
 				}
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -871,8 +871,8 @@ namespace XK_60_80
 					message[3] = 0x02;
 				}
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -934,8 +934,8 @@ namespace XK_60_80
 					message[1] = 0xB5;
 					message[2] = (byte)blockID;
 					message[3] = (byte)State;
-					int success = 404;
-					while (success == 404)
+					int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+					while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 					{
 						success = devices[target].WriteData(message);
 					}
@@ -980,8 +980,8 @@ namespace XK_60_80
 				message[2] = (byte)Bank1Intensity;
 				message[3] = (byte)Bank2Intensity;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -1029,8 +1029,8 @@ namespace XK_60_80
 				// filtered.
 				message[2] = (byte)Frequency;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -1070,8 +1070,8 @@ namespace XK_60_80
 				message[1] = 0xC7;
 				message[2] = 0x01;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -1112,8 +1112,8 @@ namespace XK_60_80
 				// 2 set.
 				message[1] = 0xB1;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2086,8 +2086,8 @@ namespace XK_60_80
 				message[2] = (byte)Bank;
 				message[3] = newRowBitWise;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2126,8 +2126,8 @@ namespace XK_60_80
 				// 0xB8 takes no parameters, so all other bytes stay 0.
 				message[1] = 0xB8;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2174,8 +2174,8 @@ namespace XK_60_80
 				message[2] = 0x00;
 				message[3] = transfer;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2221,8 +2221,8 @@ namespace XK_60_80
 				message[2] = 0x01;
 				message[3] = transfer;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2293,8 +2293,8 @@ namespace XK_60_80
 				message[8] = Hid5;
 				message[9] = Hid6;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2353,8 +2353,8 @@ namespace XK_60_80
 				message[5] = 0x00;
 				message[6] = WheelY;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2466,8 +2466,8 @@ namespace XK_60_80
 				message[11] = 0x00;
 				message[12] = Hat;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2508,8 +2508,8 @@ namespace XK_60_80
 				message[2] = 0x00;
 				message[3] = 0x00;
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}
@@ -2566,8 +2566,8 @@ namespace XK_60_80
 				if (desiredPID == 0x443) { message[2] = 0x02; }
 				if (desiredPID == 0x463) { message[2] = 0x02; }
 
-				int success = 404;
-				while (success == 404)
+				int success = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+				while (success == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
 				{
 					success = devices[target].WriteData(message);
 				}

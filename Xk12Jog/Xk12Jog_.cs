@@ -565,10 +565,10 @@ namespace Xk12Jog
                     // in byte 1 and the firmware version in byte 11.
                     outputreport[1] = 0xD6; 
 
-                    int res = 404;
+                    int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                     // WriteData is repeated for as long as it returns 404. Every device command in
                     // this class follows this pattern.
-                    while (res == 404)
+                    while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     {
                         res = devices[dev].WriteData(outputreport);
                     }
@@ -587,9 +587,9 @@ namespace Xk12Jog
                     // 1000, and the eleventh tips it over) give up, while non-matching replies
                     // allow up to 1000 further reads. Any result other than 0 or 304 leaves the
                     // loop at once.
-                    while (((redres == 0) && (inputreport[2] != 0xD6)) || (redres == 304))
+                    while (((redres == 0) && (inputreport[2] != 0xD6)) || (redres == (int)PIEDevice.ErrorCodes.INTERFACE_CLAIMED))
                     {
-                        if (redres == 304)
+                        if (redres == (int)PIEDevice.ErrorCodes.INTERFACE_CLAIMED)
                         {
                             retries = retries + 99;
                         }
@@ -751,8 +751,8 @@ namespace Xk12Jog
                 preport[1] = 189;
                 preport[2] = (byte)UID;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[setdevselect].WriteData(preport);
                 }
@@ -821,8 +821,8 @@ namespace Xk12Jog
                     slreport[3] = 2;
                 }
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[setlightdevselect].WriteData(slreport);
                 }
@@ -884,8 +884,8 @@ namespace Xk12Jog
                     slreport[3] = 2;
                 }
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[setlightdevselect].WriteData(slreport);
                 }
@@ -1047,8 +1047,8 @@ namespace Xk12Jog
                     breport[2] = (byte)ledID;
                     breport[3] = (byte)State;
 
-                    int res = 404;
-                    while (res == 404)
+                    int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                    while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     {
                         res = devices[backlightdevselect].WriteData(breport);
                     }
@@ -1100,8 +1100,8 @@ namespace Xk12Jog
                 binreport[2] = (byte)Bank1Intensity;
                 binreport[3] = (byte)Bank2Intensity;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[backlightdevselect].WriteData(binreport);
                 }
@@ -1149,8 +1149,8 @@ namespace Xk12Jog
                 binreport[1] = 180;
                 binreport[2] = (byte)Frequency;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[backlightdevselect].WriteData(binreport);
                 }
@@ -1199,8 +1199,8 @@ namespace Xk12Jog
                 breport[1] = 199;
                 breport[2] = 1;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[backlightdevselect].WriteData(breport);
                 }
@@ -1249,8 +1249,8 @@ namespace Xk12Jog
                 // report.
                 breport[1] = 177;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[backlightdevselect].WriteData(breport);
                 }
@@ -1338,8 +1338,8 @@ namespace Xk12Jog
                 rpreport2[2] = (byte)Bank;
                 rpreport2[3] = rpreport;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[backlightdevselect].WriteData(rpreport2);
                 }
@@ -1387,8 +1387,8 @@ namespace Xk12Jog
                 // Command 184 with no other data.
                 breport[1] = 184;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[backlightdevselect].WriteData(breport);
                 }
@@ -1445,8 +1445,8 @@ namespace Xk12Jog
                 rpreport2[2] = 0;
                 rpreport2[3] = LED;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[LEDdevselect].WriteData(rpreport2);
                 }
@@ -1502,8 +1502,8 @@ namespace Xk12Jog
                 rpreport2[2] = 1;
                 rpreport2[3] = LED;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[LEDdevselect].WriteData(rpreport2);
                 }
@@ -1603,8 +1603,8 @@ namespace Xk12Jog
                 preport[8] = Hid5;
                 preport[9] = Hid6;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[keyboarddevselect].WriteData(preport);
                 }
@@ -1682,8 +1682,8 @@ namespace Xk12Jog
                 preport[4] = MouseY;
                 preport[6] = WheelY;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[mousedevselect].WriteData(preport);
                 }
@@ -1914,8 +1914,8 @@ namespace Xk12Jog
                 preport[11] = 0;
                 preport[12] = Hat;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[joystickdevselect].WriteData(preport);
                 }
@@ -1965,8 +1965,8 @@ namespace Xk12Jog
                 report[2] = 0x00;
                 report[3] = 0x00;
 
-                int res = 404;
-                while (res == 404)
+                int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
                     res = devices[rebootselect].WriteData(report);
                 }
@@ -2027,8 +2027,8 @@ namespace Xk12Jog
                             piddata[2] = 0x02;
                         }
 
-                        int res = 404;
-                        while (res == 404)
+                        int res = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                        while (res == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                         {
                             res = devices[pidselect].WriteData(piddata);
                         }

@@ -994,11 +994,11 @@ namespace Xk16LCD
                     // below for the unit ID, firmware version and lock state.
                     tempwritedata[1] = 0xD6;
 
-                    int returnvalue = 404;
+                    int returnvalue = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                     // WriteData is retried for as long as it returns 404, and any other code ends
                     // the loop. Every command below uses the same pattern. Only SetDeviceUID and
                     // SetOEMVersionID look at the final code.
-                    while (returnvalue == 404)
+                    while (returnvalue == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                         returnvalue = devices[index].WriteData(tempwritedata);
 
                     byte[] temp = null;
@@ -1014,9 +1014,9 @@ namespace Xk16LCD
                     // meanwhile are discarded. Each 304 return counts 100 toward the limit of 1000
                     // and any other report counts 1, so with 100 ms per blocking read the wait
                     // ends after roughly ten 304 returns.
-                    while ((tempret == 0 && temp[2] != 0xD6) || tempret == 304)
+                    while ((tempret == 0 && temp[2] != 0xD6) || tempret == (int)PIEDevice.ErrorCodes.INTERFACE_CLAIMED)
                     {
-                        if (tempret == 304)
+                        if (tempret == (int)PIEDevice.ErrorCodes.INTERFACE_CLAIMED)
                         {
                             readcnt = readcnt + 99;
                         }
@@ -1205,8 +1205,8 @@ namespace Xk16LCD
                 writeData[1] = 0xBD;
                 writeData[2] = (byte)UID;
 
-                int retval = 404;
-                while(retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while(retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
 
                 if (retval == 0)
@@ -1269,8 +1269,8 @@ namespace Xk16LCD
                 writeData[2] = (byte)(OEMID & 0xFF);
                 writeData[3] = (byte)((OEMID >> 8) & 0xFF);
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
 
                 if (retval == 0)
@@ -1289,8 +1289,8 @@ namespace Xk16LCD
                     writeData[2] = 0x00;
                     writeData[3] = 0x00;
 
-                    retval = 404;
-                    while (retval == 404)
+                    retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                    while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                         retval = devices[index].WriteData(writeData);
                 }
             }
@@ -1345,8 +1345,8 @@ namespace Xk16LCD
                     writeData[3] = 0x02;
                 }
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1399,8 +1399,8 @@ namespace Xk16LCD
                     writeData[3] = 0x02;
                 }
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1446,8 +1446,8 @@ namespace Xk16LCD
                 writeData[2] = HexToBin(MMCodeLow);
                 writeData[3] = HexToBin(MMCodeHigh);
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1504,8 +1504,8 @@ namespace Xk16LCD
                 // bits.
                 writeData[2] = (byte)PowerDnSleepWake;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1563,8 +1563,8 @@ namespace Xk16LCD
                     writeData[i + 4] = (byte)Message[i];
                 }
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1610,8 +1610,8 @@ namespace Xk16LCD
                 writeData[1] = 0xC4;
                 writeData[2] = val;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1732,8 +1732,8 @@ namespace Xk16LCD
                     writeData[2] = (byte)position;
                     writeData[3] = (byte)State;
 
-                    int retval = 404;
-                    while (retval == 404)
+                    int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                    while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                         retval = devices[index].WriteData(writeData);
                 }
 
@@ -1778,8 +1778,8 @@ namespace Xk16LCD
                 writeData[2] = (byte)Bank1Intensity;
                 writeData[3] = (byte)Bank2Intensity;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1819,8 +1819,8 @@ namespace Xk16LCD
                 // The same cast applies, so 0x100 is sent as 0x00.
                 writeData[2] = (byte)Frequency;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1858,8 +1858,8 @@ namespace Xk16LCD
                 writeData[1] = 0xC7;
                 writeData[2] = 0x01;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -1900,8 +1900,8 @@ namespace Xk16LCD
                 // GenerateReportData for reports whose byte 2 is 0x02 or 0x03.
                 writeData[1] = 0xB1;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -2435,8 +2435,8 @@ namespace Xk16LCD
                 writeData[2] = (byte)Bank;
                 writeData[3] = (byte)baseRow;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -2473,8 +2473,8 @@ namespace Xk16LCD
                 writeData[0] = 0x00;
                 writeData[1] = 0xB8;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -2524,8 +2524,8 @@ namespace Xk16LCD
                 writeData[2] = 0x00;
                 writeData[3] = backlight;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -2573,8 +2573,8 @@ namespace Xk16LCD
                 writeData[2] = 0x01;
                 writeData[3] = backlight;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -2673,8 +2673,8 @@ namespace Xk16LCD
                 writeData[8] = (byte)Hid5;
                 writeData[9] = (byte)Hid6;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -2749,8 +2749,8 @@ namespace Xk16LCD
                 writeData[4] = (byte)MouseY;
                 writeData[6] = (byte)WheelY;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -2957,8 +2957,8 @@ namespace Xk16LCD
 
                 writeData[12] = (byte)Hat;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -3000,8 +3000,8 @@ namespace Xk16LCD
                 writeData[2] = 0x00;
                 writeData[3] = 0x00;
 
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
@@ -3084,8 +3084,8 @@ namespace Xk16LCD
                 }
 
                 // ConnectedDevices keeps the old Pid and interface flags until the next Enumerate.
-                int retval = 404;
-                while (retval == 404)
+                int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
+                while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                     retval = devices[index].WriteData(writeData);
             }
         }
