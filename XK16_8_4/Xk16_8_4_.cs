@@ -116,10 +116,9 @@ namespace XK16_8_4
                             temp.Add(ConnectedDevices[i]);
                         }
                     }
-                    int num = temp.Count();
                     // Example: three entries with the middle one cleared become a two-entry array
                     // holding the first and third, in order.
-                    Array.Resize(ref ConnectedDevices, num);
+                    Array.Resize(ref ConnectedDevices, temp.Count());
                     for (int i = 0; i < temp.Count(); i++)
                     {
                         ConnectedDevices[i] = temp[i];
@@ -146,8 +145,7 @@ namespace XK16_8_4
             if ((ConnectedDevices != null) && (ConnectedDevices.Count() > 0))
             {
                 prevconnected = new VALID_DEVICES[ConnectedDevices.Count()];
-                int num = ConnectedDevices.Count();
-                Array.Resize(ref prevconnected, num);
+                Array.Resize(ref prevconnected, ConnectedDevices.Count());
                 for (int i = 0; i < ConnectedDevices.Count(); i++)
                 {
                     if (ConnectedDevices[i].PieHandle != -1)
@@ -545,7 +543,7 @@ namespace XK16_8_4
                         outputreport[i] = 0;
                     }
                     outputreport[0] = 0;
-                    outputreport[1] = (byte)0xc3; //set OEMVersionID
+                    outputreport[1] = 0xc3; //set OEMVersionID
                     // Example: 0x1234 goes out as 0x34 in byte 2 and 0x12 in byte 3.
                     outputreport[2] = (byte)OEMID; //OEM Version ID, low byte first
                     outputreport[3] = (byte)(OEMID >> 8);
@@ -808,7 +806,7 @@ namespace XK16_8_4
                     outputreport[j] = 0;
                 }
                 outputreport[0] = 0;
-                outputreport[1] = (byte)0xbb; //set backlight intensity
+                outputreport[1] = 0xbb; //set backlight intensity
                 // Only the low byte of Bank1Intensity is sent: 300 goes out as 44 and -1 as 255.
                 outputreport[2] = (byte)Bank1Intensity;
                 int resultcode = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
@@ -852,7 +850,7 @@ namespace XK16_8_4
                     outputreport[j] = 0;
                 }
                 outputreport[0] = 0;
-                outputreport[1] = (byte)0xb4;//set frequency
+                outputreport[1] = 0xb4;//set frequency
                 // Truncated the same way, so 256 goes out as 0.
                 outputreport[2] = (byte)Frequency;//flash frequency
                 int resultcode = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
@@ -942,7 +940,7 @@ namespace XK16_8_4
                     outputreport[j] = 0;
                 }
                 outputreport[0] = 0;
-                outputreport[1] = (byte)0xb1; //Generate input report
+                outputreport[1] = 0xb1; //Generate input report
                 int resultcode = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                 while (resultcode == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
@@ -1474,7 +1472,7 @@ namespace XK16_8_4
                     outputreport[j] = 0;
                 }
                 outputreport[0] = 0;
-                outputreport[1] = (byte)0xb8; //Toggle all backlights
+                outputreport[1] = 0xb8; //Toggle all backlights
                 int resultcode = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                 while (resultcode == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
@@ -1524,7 +1522,7 @@ namespace XK16_8_4
                     outputreport[j] = 0;
                 }
                 outputreport[0] = 0;
-                outputreport[1] = (byte)0xb6; //Turn all the no colored LEDs on or off(Invalid on XK-80)
+                outputreport[1] = 0xb6; //Turn all the no colored LEDs on or off(Invalid on XK-80)
                 outputreport[2] = 0;//RGB LED index, read as reserved on version 5 and later
                 outputreport[3] = Temp;
                 int resultcode = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
@@ -1682,7 +1680,7 @@ namespace XK16_8_4
                 }
                 outputreport[0] = 0;
                 outputreport[1] = 0xcb; //send mouse
-                outputreport[2] = (byte)Buttons; //Mouse Buttons
+                outputreport[2] = Buttons; //Mouse Buttons
                 outputreport[3] = MouseX; //Mouse X
                 outputreport[4] = MouseY; //Mouse Y
                 // Byte 5 stays 0 and the wheel value goes in byte 6.
@@ -1873,12 +1871,12 @@ namespace XK16_8_4
                 outputreport[4] = (byte)(JoystickZrot ^ 127);
                 outputreport[5] = (byte)(JoystickZ ^ 127);
                 outputreport[6] = (byte)(Slider ^ 127);
-                outputreport[7] = (byte)Buttons0;
-                outputreport[8] = (byte)Buttons1;
-                outputreport[9] = (byte)Buttons2;
-                outputreport[10] = (byte)Buttons3;
-                outputreport[11] = (byte)0x0;
-                outputreport[12] = (byte)Hat; //hat value
+                outputreport[7] = Buttons0;
+                outputreport[8] = Buttons1;
+                outputreport[9] = Buttons2;
+                outputreport[10] = Buttons3;
+                outputreport[11] = 0x0;
+                outputreport[12] = Hat; //hat value
                 int resultcode = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                 while (resultcode == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
                 {
@@ -2577,8 +2575,7 @@ namespace XK16_8_4
             snooper = new MessageSnooper(this, parentControl.Handle);
 
             // Size must be the marshaled size of the structure, not a managed size.
-            int size = Marshal.SizeOf(dbi);
-            dbi.Size = size;
+            dbi.Size = Marshal.SizeOf(dbi);
             dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
 
             // With the all-interface-classes flag, notices for every interface class reach the

@@ -352,8 +352,7 @@ namespace XK_60_80
 							temp.Add(ConnectedDevices[i]);
 						}
 					}
-					int size = temp.Count();
-					Array.Resize(ref ConnectedDevices, size);
+					Array.Resize(ref ConnectedDevices, temp.Count());
 					for (int i = 0; i < temp.Count(); i++)
 					{
 						ConnectedDevices[i] = temp[i];
@@ -382,8 +381,7 @@ namespace XK_60_80
 				// Snapshot of the previous list, keeping only the four fields used below to decide
 				// which units are new. Removed entries are carried over as all -1.
 				connecteddevices = new VALID_DEVICES[ConnectedDevices.Count()];
-				int size = ConnectedDevices.Count();
-				Array.Resize(ref connecteddevices, size);
+				Array.Resize(ref connecteddevices, ConnectedDevices.Count());
 				for (int i = 0; i < ConnectedDevices.Count(); i++)
 				{
 					if (ConnectedDevices[i].PieHandle != -1)
@@ -526,11 +524,11 @@ namespace XK_60_80
 					// The high nibble of the last input byte reads 0xF0 for a locked unit and 0x00
 					// for an unlocked one, and any other nibble leaves islocked false. For
 					// example, 0xF3 & 0xF0 = 0xF0 means locked.
-					if ((byte.Parse((reportdataretrieval[devices[target].ReadLength - 1] & 0xF0).ToString()) == 0xF0))
+					if ((reportdataretrieval[devices[target].ReadLength - 1] & 0xF0) == 0xF0)
 					{
 						islocked = true;
 					}
-					else if ((byte.Parse((reportdataretrieval[devices[target].ReadLength - 1] & 0xF0).ToString()) == 0x00))
+					else if ((reportdataretrieval[devices[target].ReadLength - 1] & 0xF0) == 0x00)
 					{
 						islocked = false;
 					}
@@ -3670,8 +3668,7 @@ namespace XK_60_80
 			snooper = new MessageSnooper(this, parentControl.Handle);
 			// With Pack = 1 and Unicode strings the size is 3 × 4 + 16 + 256 × 2 = 540 bytes. This
 			// value must be in Size before registering.
-			int size = Marshal.SizeOf(dbi);
-			dbi.Size = size;
+			dbi.Size = Marshal.SizeOf(dbi);
 			dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
 			// This flag covers every interface class, so ClassGuid is not filled in. Arrivals are
 			// narrowed in WndProc by the device path instead.

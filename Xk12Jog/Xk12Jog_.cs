@@ -353,8 +353,7 @@ namespace Xk12Jog
                         }
                     }
 
-                    int desiredSize = tempvaliddevices.Count();
-                    Array.Resize<VALID_DEVICES>(ref ConnectedDevices, desiredSize);
+                    Array.Resize<VALID_DEVICES>(ref ConnectedDevices, tempvaliddevices.Count());
 
                     for (int d = 0; d < tempvaliddevices.Count(); d++)
                     {
@@ -470,8 +469,7 @@ namespace Xk12Jog
                 // Snapshot of the current units. It is used afterwards to tell new units from ones
                 // that were already there, and plug events are decided by it.
                 TempValid = new VALID_DEVICES[ConnectedDevices.Count()];
-                int desiredSize = ConnectedDevices.Count();
-                Array.Resize<VALID_DEVICES>(ref TempValid, desiredSize);
+                Array.Resize<VALID_DEVICES>(ref TempValid, ConnectedDevices.Count());
 
                 for (int j = 0; j < ConnectedDevices.Count(); j++)
                 {
@@ -2811,10 +2809,9 @@ namespace Xk12Jog
             snooper = new MessageSnooper(this, parentControl.Handle);
 
             //Register for Device Notifications
-            int size = Marshal.SizeOf(dbi);
             // Size must hold the marshalled size of the structure before it is passed to
             // RegisterDeviceNotification.
-            dbi.Size = size;
+            dbi.Size = Marshal.SizeOf(dbi);
             dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
             // With DEVICE_NOTIFY_ALL_INTERFACE_CLASSES, ClassGuid is ignored and arrivals of every
             // interface class are sent. The VID and PID filter is done in MessageSnooper. An

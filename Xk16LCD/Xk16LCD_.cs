@@ -495,11 +495,10 @@ namespace Xk16LCD
                             }
                         }
 
-                        int validcount = validlist.Count();
                         // The array is rebuilt without the dead entry, so every entry after it
                         // moves down by one. Callers holding a ConnectedDeviceIndex must refresh
                         // it after an unplug.
-                        Array.Resize(ref ConnectedDevices, validcount);
+                        Array.Resize(ref ConnectedDevices, validlist.Count());
 
                         for (int i = 0; i < validlist.Count(); i++)
                         {
@@ -857,8 +856,7 @@ namespace Xk16LCD
                 if (ConnectedDevices.Count() > 0)
                 {
                     tempdevices = new VALID_DEVICES[ConnectedDevices.Count()];
-                    int maxselecteddevices = ConnectedDevices.Count();
-                    Array.Resize(ref tempdevices, maxselecteddevices);
+                    Array.Resize(ref tempdevices, ConnectedDevices.Count());
 
                     for (int i = 0; i < ConnectedDevices.Count(); i++)
                     {
@@ -1037,11 +1035,11 @@ namespace Xk16LCD
 
                     // The high nibble of the last report byte gives the lock state. 0xF_ marks the
                     // unit locked and 0x0_ unlocked; any other nibble leaves islocked false.
-                    if ((byte)(temp[devices[index].ReadLength - 1] & 0xF0) == 0xF0)
+                    if ((temp[devices[index].ReadLength - 1] & 0xF0) == 0xF0)
                     {
                         islocked = true;
                     }
-                    else if ((byte)(temp[devices[index].ReadLength - 1] & 0xF0) == 0x00)
+                    else if ((temp[devices[index].ReadLength - 1] & 0xF0) == 0x00)
                     {
                         islocked = false;
                     }
@@ -1461,10 +1459,7 @@ namespace Xk16LCD
         {
             value = value.Trim();
 
-            byte b = (byte)Convert.ToInt32(value, 16);
-
-
-            return b;
+            return (byte)Convert.ToInt32(value, 16);
         }
 
         /// <summary>
@@ -2383,7 +2378,7 @@ namespace Xk16LCD
                 if (index == -1)
                     return;
 
-                byte baseRow = (byte)0x00;
+                byte baseRow = 0x00;
                 // Builds a 4-bit binary string with Row4 first, so Row1 is bit 0 and Row4 is bit
                 // 3. Row1 and Row3 together give "0101" = 0x05.
                 string temp = "";
@@ -2433,7 +2428,7 @@ namespace Xk16LCD
                 writeData[1] = 0xB6;
                 // Bank is sent as given: 0 is the first bank and 1 the second.
                 writeData[2] = (byte)Bank;
-                writeData[3] = (byte)baseRow;
+                writeData[3] = baseRow;
 
                 int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                 while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
@@ -2661,17 +2656,17 @@ namespace Xk16LCD
 
                 writeData[0] = 0x00;
                 writeData[1] = 0xC9;
-                writeData[2] = (byte)mymask;
+                writeData[2] = mymask;
                 // Byte 3 stays 0. Bytes 4-9 carry up to six HID key usage codes, and 0 leaves a
                 // slot empty.
                 writeData[3] = 0x00;
 
-                writeData[4] = (byte)Hid1;
-                writeData[5] = (byte)Hid2;
-                writeData[6] = (byte)Hid3;
-                writeData[7] = (byte)Hid4;
-                writeData[8] = (byte)Hid5;
-                writeData[9] = (byte)Hid6;
+                writeData[4] = Hid1;
+                writeData[5] = Hid2;
+                writeData[6] = Hid3;
+                writeData[7] = Hid4;
+                writeData[8] = Hid5;
+                writeData[9] = Hid6;
 
                 int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                 while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
@@ -2742,12 +2737,12 @@ namespace Xk16LCD
                 writeData[0] = 0x00;
                 writeData[1] = 0xCB;
 
-                writeData[2] = (byte)mymask;
+                writeData[2] = mymask;
                 // Movement bytes are two's complement, so a step of -5 is passed as 0xFB. The
                 // range is -128 to 127.
-                writeData[3] = (byte)MouseX;
-                writeData[4] = (byte)MouseY;
-                writeData[6] = (byte)WheelY;
+                writeData[3] = MouseX;
+                writeData[4] = MouseY;
+                writeData[6] = WheelY;
 
                 int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                 while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
@@ -2955,7 +2950,7 @@ namespace Xk16LCD
                 // Byte 11 stays 0, and the hat value goes in byte 12 unchanged.
                 writeData[11] = 0x00;
 
-                writeData[12] = (byte)Hat;
+                writeData[12] = Hat;
 
                 int retval = (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED;
                 while (retval == (int)PIEDevice.ErrorCodes.PIEDEVICE_NOT_CONNECTED)
@@ -3486,8 +3481,7 @@ namespace Xk16LCD
 
             // Size must hold the marshalled size of the filter before RegisterDeviceNotification
             // reads it.
-            int size = Marshal.SizeOf(dbi);
-            dbi.Size = size;
+            dbi.Size = Marshal.SizeOf(dbi);
             dbi.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
 
             // An earlier registration of this instance is released first.
