@@ -374,33 +374,33 @@ namespace XK_60_80
 			// applies the Target filters. Indexes into ConnectedDevices are not stable across
 			// calls.
 			List<int> devs = new List<int>();
-			VALID_DEVICES[] connecteddevices = null;
+			VALID_DEVICES[] prevconnected = null;
 			bool firstpass = false;
 			if (ConnectedDevices != null && ConnectedDevices.Count() > 0)
 			{
 				// Snapshot of the previous list, keeping only the four fields used below to decide
 				// which units are new. Removed entries are carried over as all -1.
-				connecteddevices = new VALID_DEVICES[ConnectedDevices.Count()];
-				Array.Resize(ref connecteddevices, ConnectedDevices.Count());
+				prevconnected = new VALID_DEVICES[ConnectedDevices.Count()];
+				Array.Resize(ref prevconnected, ConnectedDevices.Count());
 				for (int i = 0; i < ConnectedDevices.Count(); i++)
 				{
 					if (ConnectedDevices[i].PieHandle != -1)
 					{
-						connecteddevices[i].PieHandle = ConnectedDevices[i].PieHandle;
-						connecteddevices[i].Pid = ConnectedDevices[i].Pid;
-						connecteddevices[i].UnitID = ConnectedDevices[i].UnitID;
-						connecteddevices[i].OEMVersion = ConnectedDevices[i].OEMVersion;
+						prevconnected[i].PieHandle = ConnectedDevices[i].PieHandle;
+						prevconnected[i].Pid = ConnectedDevices[i].Pid;
+						prevconnected[i].UnitID = ConnectedDevices[i].UnitID;
+						prevconnected[i].OEMVersion = ConnectedDevices[i].OEMVersion;
 						// Each open interface is closed while `devices` still holds the array its
 						// PieHandle indexes. Once EnumeratePIE replaces that array, the same index
 						// may name another device.
-						devices[connecteddevices[i].PieHandle].CloseInterface();
+						devices[prevconnected[i].PieHandle].CloseInterface();
 					}
 					else
 					{
-						connecteddevices[i].PieHandle = -1;
-						connecteddevices[i].Pid = -1;
-						connecteddevices[i].UnitID = -1;
-						connecteddevices[i].OEMVersion = -1;
+						prevconnected[i].PieHandle = -1;
+						prevconnected[i].Pid = -1;
+						prevconnected[i].UnitID = -1;
+						prevconnected[i].OEMVersion = -1;
 					}
 				}
 			}
@@ -595,26 +595,26 @@ namespace XK_60_80
 						int uid = ConnectedDevices[i].UnitID;
 						int oem = ConnectedDevices[i].OEMVersion;
 						int pie = ConnectedDevices[i].PieHandle;
-						bool isnew = false;
-						if (connecteddevices != null)
+						bool wasconnected = false;
+						if (prevconnected != null)
 						{
-							for (int j = 0; j < connecteddevices.Count(); j++)
+							for (int j = 0; j < prevconnected.Count(); j++)
 							{
-								// isnew becomes true when an entry matches an earlier one on PID,
-								// UID, OEM version and handle, and only entries without such a
-								// match raise DevicePlug. A unit whose UID changed between
+								// wasconnected becomes true when an entry matches an earlier one
+								// on PID, UID, OEM version and handle, and only entries without
+								// such a match raise DevicePlug. A unit whose UID changed between
 								// enumerations therefore counts as plugged in.
-								if (pid == connecteddevices[j].Pid &&
-									uid == connecteddevices[j].UnitID &&
-									oem == connecteddevices[j].OEMVersion &&
-									pie == connecteddevices[j].PieHandle)
+								if (pid == prevconnected[j].Pid &&
+									uid == prevconnected[j].UnitID &&
+									oem == prevconnected[j].OEMVersion &&
+									pie == prevconnected[j].PieHandle)
 								{
-									isnew = true;
+									wasconnected = true;
 									break;
 								}
 							}
 						}
-						if (!isnew)
+						if (!wasconnected)
 						{
 							XKeyPlugEventArgs e = new XKeyPlugEventArgs();
 							e.PID = pid;
